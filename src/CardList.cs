@@ -56,10 +56,11 @@ namespace GalviTix.Client {
         }
         public void BeginUpdate() { updating++; }
         /// <summary>
-        /// Call this after changing Items. A selection past the new end is dropped without raising
-        /// SelectedIndexChanged, and the offset is re-clamped to the new content height.
+        /// Call this after changing Items. The selection, whose index no longer names the same item,
+        /// is dropped without raising SelectedIndexChanged, and the offset is re-clamped to the new
+        /// content height.
         /// </summary>
-        public void EndUpdate() { updating--; if (selected >= Items.Count) selected = -1; ClampOffset(); Invalidate(); }
+        public void EndUpdate() { updating--; selected = -1; ClampOffset(); Invalidate(); }
 
         private int HeightOf(int i) { return Items[i].IsHeading ? HeadingHeight : CardHeight; }
         /// <summary>

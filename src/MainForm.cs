@@ -357,8 +357,8 @@ namespace GalviTix.Client
                 else if (browsing) dEmpty.Text = query.Length > 0 ? "Nothing matches that." : "You have every mod there is.";
                 else dEmpty.Text = "No mods installed yet. Browse to find some.";
             }
-            // Arrived from a link: find the mod and show it.
-            if (Program.Preselect != null)
+            // Arrived from a link: find the mod and show it, unless the kept one is still listed.
+            if (Program.Preselect != null && cards.Items.IndexOf(keep) < 0)
                 for (int i = 0; i < cards.Items.Count; i++)
                     if (cards.Items[i].Name == Program.Preselect) { keep = cards.Items[i]; break; }
             if (keep != null)
@@ -366,8 +366,9 @@ namespace GalviTix.Client
                 int k = cards.Items.IndexOf(keep);
                 if (k >= 0) cards.SelectedIndex = k;
             }
-            // Nothing kept or found: the first item is chosen so the page is not left empty.
-            if (cards.SelectedIndex < 0 && cards.Items.Count > 0) cards.SelectedIndex = 0;
+            // Nothing kept or found: the first card is chosen so the page is not left empty. The
+            // list ignores a heading, so the loop goes on to the next item.
+            for (int i = 0; cards.SelectedIndex < 0 && i < cards.Items.Count; i++) cards.SelectedIndex = i;
             ShowDetail();
         }
 
@@ -572,7 +573,7 @@ namespace GalviTix.Client
                     settings.Report = report.Checked;
                     // An empty address falls back to the default one, so a fetch always has
                     // somewhere to go.
-                    settings.ManifestUrl = url.Text.Trim().Length == 0 ? "https://mods-site.example/mods/manifest.json" : url.Text.Trim();
+                    settings.ManifestUrl = url.Text.Trim().Length == 0 ? Program.DefaultManifest : url.Text.Trim();
                     settings.Save();
                     // Fetches again so a new folder or address takes effect at once.
                     LoadManifest();
