@@ -249,6 +249,7 @@ namespace GalviTix.Client.Tests
             Theme.IconBase = new Uri(site.Dir).AbsoluteUri;
             Assert.Null(Theme.Glyph("Alpha Beta"));
             for (int i = 0; i < 100 && !arrived; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.True(arrived);
             Assert.Equal(4, Theme.Glyph("Alpha Beta").Width);
         }
     }
