@@ -56,11 +56,11 @@ namespace GalviTix.Client {
         }
         public void BeginUpdate() { updating++; }
         /// <summary>
-        /// Call this after changing Items. The selection, whose index no longer names the same item,
-        /// is dropped without raising SelectedIndexChanged, and the offset is re-clamped to the new
-        /// content height.
+        /// Call this after changing Items. The selection and hover, whose indexes no longer name the
+        /// same items, are dropped without raising SelectedIndexChanged, and the offset is
+        /// re-clamped to the new content height.
         /// </summary>
-        public void EndUpdate() { updating--; selected = -1; ClampOffset(); Invalidate(); }
+        public void EndUpdate() { updating--; selected = -1; hover = -1; ClampOffset(); Invalidate(); }
 
         private int HeightOf(int i) { return Items[i].IsHeading ? HeadingHeight : CardHeight; }
         /// <summary>
@@ -147,9 +147,9 @@ namespace GalviTix.Client {
         protected override void OnMouseUp(MouseEventArgs e) { dragging = false; base.OnMouseUp(e); }
         protected override void OnMouseWheel(MouseEventArgs e) { Wheel(e.Delta); base.OnMouseWheel(e); }
         public void Wheel(int delta) {
-            // Each 120-unit notch scrolls one card height. Integer division means deltas under 120
-            // scroll nothing.
-            offset -= (delta / 120) * CardHeight;
+            // Each 120-unit notch scrolls one card height. Multiplying first lets deltas under 120
+            // scroll their share of it.
+            offset -= delta * CardHeight / 120;
             ClampOffset();
             // The content moved under a still pointer, so hover is found again.
             hover = IndexAt(PointToClient(Control.MousePosition));

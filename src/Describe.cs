@@ -58,7 +58,7 @@ namespace GalviTix.Client {
                     if (named.Success) { open.Label = named.Groups[1].Value; open.Lines.Add(named.Groups[2].Value); }
                     // A bare label right after a label that has no text yet joins it into one
                     // paragraph; a paragraph that is still open is continued.
-                    else if (last != null && last.Kind == "label" && last.Lines.Count == 0) {
+                    else if (last != null && last.Kind == "label" && last.Lines.Count == 0 && object.ReferenceEquals(last, prev)) {
                         last.Kind = "para"; last.Lines.Add(last.Label); last.Label = null;
                         last.Lines.Add(t); open = last;
                         continue;

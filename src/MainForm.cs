@@ -226,6 +226,8 @@ namespace GalviTix.Client
             // Sorted, so the same set of mods always gives the same query string whatever order
             // the keys come in.
             have.Sort();
+            // Each name is escaped, so one with "&", "+" or "#" cannot split the query.
+            for (int i = 0; i < have.Count; i++) have[i] = Uri.EscapeDataString(have[i]);
             string query = "id=" + settings.InstallId + "&v=1.13"
                          + "&mods=" + string.Join(",", have.ToArray());
             // An address that already has a query gets the rest joined with '&'. For example,
@@ -357,10 +359,10 @@ namespace GalviTix.Client
                 else if (browsing) dEmpty.Text = query.Length > 0 ? "Nothing matches that." : "You have every mod there is.";
                 else dEmpty.Text = "No mods installed yet. Browse to find some.";
             }
-            // Arrived from a link: find the mod and show it, unless the kept one is still listed.
+            // Arrived from a link: find the mod and show it once, unless the kept one is still listed.
             if (Program.Preselect != null && cards.Items.IndexOf(keep) < 0)
                 for (int i = 0; i < cards.Items.Count; i++)
-                    if (cards.Items[i].Name == Program.Preselect) { keep = cards.Items[i]; break; }
+                    if (cards.Items[i].Name == Program.Preselect) { keep = cards.Items[i]; Program.Preselect = null; break; }
             if (keep != null)
             {
                 int k = cards.Items.IndexOf(keep);

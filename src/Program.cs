@@ -11,7 +11,7 @@ namespace GalviTix.Client
         public const string Version = "1.13";
         public const string DefaultManifest = "https://mods.example/mods/manifest.json";
 
-        // The mod named after --select, if any.
+        // The mod named after --select, if any, until the list has shown it.
         public static string Preselect;
 
         [STAThread]

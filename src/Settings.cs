@@ -90,11 +90,11 @@ namespace GalviTix.Client
             {
                 if (File.Exists(PathOf()))
                 {
-                    // Only names made of letters, digits and underscores are read back. A failed
-                    // load gives an empty record.
+                    // Any name without a quote is read back, spaces, hyphens and dots included. A
+                    // failed load gives an empty record.
                     string j = File.ReadAllText(PathOf());
                     // Crude on purpose: all this file holds is name: version pairs.
-                    foreach (Match m in Regex.Matches(j, "\"([A-Za-z0-9_]+)\"\\s*:\\s*\"([^\"]*)\""))
+                    foreach (Match m in Regex.Matches(j, "\"([^\"]+)\"\\s*:\\s*\"([^\"]*)\""))
                         i.Versions[m.Groups[1].Value] = m.Groups[2].Value;
                 }
             }

@@ -25,8 +25,9 @@ namespace GalviTix.Client {
             }
             if (text.Visible && (text.RectangleToScreen(text.ClientRectangle).Contains(p)
                                  || bar.RectangleToScreen(bar.ClientRectangle).Contains(p))) {
-                // One notch scrolls three text lines. A positive delta scrolls up.
-                bar.ScrollBy(-(delta / 120) * text.Font.Height * 3);
+                // One notch scrolls three text lines, and a part notch its share. A positive delta
+                // scrolls up.
+                bar.ScrollBy(-delta * text.Font.Height * 3 / 120);
                 return true;
             }
             return false;

@@ -108,7 +108,7 @@ namespace GalviTix.Client.Tests
             string changes = ", \"changes\": [{\"version\": \"1.2\", \"date\": \"May\", \"note\": \"Faster\"}, " +
                 "{\"version\": \"1.1\", \"note\": \"Fix\"}, {\"version\": \"1.0\", \"date\": \"Jan\", \"note\": \"First\"}]";
             site.Add("Alpha", "1.2", "", ", \"conflicts\": [\"Beta\"], \"details\": \"WHAT IT DOES\\n- Runs\\n   fast\"" + changes);
-            site.Add("Beta");
+            site.Add("Beta", "1.0", "", ", \"details\": \"  One\\n\\n  Two\"");
             site.Add("Gamma", "1.0", "", changes.Replace("1.2", "0.9"));
             site.Place("Alpha");
             site.Place("Gamma");
@@ -132,6 +132,7 @@ namespace GalviTix.Client.Tests
                 Assert.Equal("Not installed", Site.Field<Label>(f, "dStatus").Text);
                 Assert.Equal("Install", Site.Field<FlatButton>(f, "install").Text);
                 Assert.False(Site.Field<FlatButton>(f, "remove").Enabled);
+                Assert.Equal("One\n\nTwo\n\n", Site.Field<RichTextBox>(f, "dText").Text);
             }
         }
 
@@ -139,20 +140,20 @@ namespace GalviTix.Client.Tests
         public void InstallFromTheWindowAndRemoveThroughTheSameCall()
         {
             var site = new Site();
-            site.Add("Alpha");
+            site.Add("Alpha Beta");
             using (var f = Site.Open(site.Settings()))
             {
                 Site.Field<FlatButton>(f, "tabBrowse").PerformClick();
                 ModEntry alpha = Site.Field<CardList>(f, "cards").SelectedItem;
                 Site.Field<FlatButton>(f, "install").PerformClick();
-                Assert.Equal("Client 1.13  ·  Alpha 1.0 installed (14 bytes). Start the game and play.", Site.Field<Label>(f, "status").Text);
-                string path = Path.Combine(site.Game, "Mods", "Packages", "Alpha.package");
-                Assert.Equal(Site.Package("Alpha", "1.0"), File.ReadAllBytes(path));
-                Assert.Equal("1.0", Installed.Load().VersionOf("Alpha"));
+                Assert.Equal("Client 1.13  ·  Alpha Beta 1.0 installed (19 bytes). Start the game and play.", Site.Field<Label>(f, "status").Text);
+                string path = Path.Combine(site.Game, "Mods", "Packages", "Alpha Beta.package");
+                Assert.Equal(Site.Package("Alpha Beta", "1.0"), File.ReadAllBytes(path));
+                Assert.Equal("1.0", Installed.Load().VersionOf("Alpha Beta"));
 
-                Assert.Equal("Alpha removed.", Actions.Remove(alpha, Site.Field<Settings>(f, "settings"), Site.Field<Installed>(f, "installed")));
+                Assert.Equal("Alpha Beta removed.", Actions.Remove(alpha, Site.Field<Settings>(f, "settings"), Site.Field<Installed>(f, "installed")));
                 Assert.False(File.Exists(path));
-                Assert.Null(Installed.Load().VersionOf("Alpha"));
+                Assert.Null(Installed.Load().VersionOf("Alpha Beta"));
             }
         }
 
@@ -233,6 +234,8 @@ namespace GalviTix.Client.Tests
                     Assert.Equal("Beta", cards.SelectedItem.Name);
                     cards.SelectedIndex = 0;
                     Site.Field<FlatButton>(f, "tabMine").PerformClick();
+                    Assert.Equal("Alpha", cards.SelectedItem.Name);
+                    Site.Field<FlatButton>(f, "refresh").PerformClick();
                     Assert.Equal("Alpha", cards.SelectedItem.Name);
                 }
             }

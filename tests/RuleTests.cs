@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -123,6 +124,26 @@ namespace GalviTix.Client.Tests
                 Site.Field<SearchBox>(f, "search").Text = "nothing like it";
                 Assert.Equal(-1, cards.SelectedIndex);
             }
+        }
+
+        [Fact]
+        public void ListScrollsByPartNotchesAndForgetsAHoverPastItsEnd()
+        {
+            var cards = new CardList { Size = new Size(400, 300) };
+            for (int i = 0; i < 10; i++) cards.Items.Add(new ModEntry { Name = "M" + i, Version = "1.0", Package = "M" + i + ".package" });
+            cards.EndUpdate();
+            cards.Wheel(-60);
+            Assert.Equal(37, Site.Field<int>(cards, "offset"));
+            Invoke(cards, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 50, 280, 0));
+            cards.BeginUpdate();
+            cards.Items.RemoveRange(2, 8);
+            cards.EndUpdate();
+            Invoke(cards, "OnMouseLeave", EventArgs.Empty);
+        }
+
+        static void Invoke(Control c, string method, EventArgs e)
+        {
+            typeof(CardList).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
         }
     }
 }
