@@ -212,7 +212,7 @@ namespace GalviTix.Client
         /// <summary>
         /// Every status line carries the client version in front.
         /// </summary>
-        void Say(string text) { status.Text = "Client 1.13  ·  " + text; }
+        void Say(string text) { status.Text = "Client " + Program.Version + "  ·  " + text; }
 
         // The manifest address, plus who is asking and what they have. Only that
         // last part is the site logging — the mod list itself does not need it.
@@ -228,7 +228,7 @@ namespace GalviTix.Client
             have.Sort();
             // Each name is escaped, so one with "&", "+" or "#" cannot split the query.
             for (int i = 0; i < have.Count; i++) have[i] = Uri.EscapeDataString(have[i]);
-            string query = "id=" + settings.InstallId + "&v=1.13"
+            string query = "id=" + settings.InstallId + "&v=" + Program.Version
                          + "&mods=" + string.Join(",", have.ToArray());
             // An address that already has a query gets the rest joined with '&'. For example,
             // "…/manifest.json?x=1" becomes "…/manifest.json?x=1&id=…".
@@ -268,14 +268,14 @@ namespace GalviTix.Client
             // The update offer comes only when the manifest names both a version and an address,
             // and that version is newer than this client's own.
             if (manifest.ClientVersion != null && manifest.ClientUrl != null
-                && Newer(manifest.ClientVersion, "1.13"))
+                && Newer(manifest.ClientVersion, Program.Version))
                 OfferUpdate();
         }
 
         void OfferUpdate()
         {
             string v = manifest.ClientVersion;
-            if (MessageBox.Show(this, "Client " + v + " is available (you have 1.13"
+            if (MessageBox.Show(this, "Client " + v + " is available (you have " + Program.Version
                 + ").\n\nUpdate now? The installer downloads, runs, and this window closes.",
                 "Update available", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes)
             { Say("Client " + v + " is available. Refresh to be asked again."); return; }
