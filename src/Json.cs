@@ -72,18 +72,18 @@ namespace GalviTix.Client
             // its parent's text.
             if (array == null) yield break;
             int depth = 0, start = -1;
-            bool strings = false;
+            bool inString = false;
             for (int i = 0; i < array.Length; i++)
             {
                 char c = array[i];
-                if (strings)
+                if (inString)
                 {
                     // Skip the escaped character so \" does not end the string.
                     if (c == '\\') { i++; continue; }
-                    if (c == '"') strings = false;
+                    if (c == '"') inString = false;
                     continue;
                 }
-                if (c == '"') { strings = true; continue; }
+                if (c == '"') { inString = true; continue; }
                 if (c == '{') { if (depth == 0) start = i; depth++; continue; }
                 if (c != '}') continue;
                 depth--;
@@ -98,19 +98,19 @@ namespace GalviTix.Client
         private static string Balanced(string text, int open, char a, char b)
         {
             int depth = 0;
-            bool strings = false;
+            bool inString = false;
             // Brackets inside strings are not counted. Returns null when the text ends before the
             // matching close.
             for (int i = open; i < text.Length; i++)
             {
                 char c = text[i];
-                if (strings)
+                if (inString)
                 {
                     if (c == '\\') { i++; continue; }
-                    if (c == '"') strings = false;
+                    if (c == '"') inString = false;
                     continue;
                 }
-                if (c == '"') { strings = true; continue; }
+                if (c == '"') { inString = true; continue; }
                 if (c == a) depth++;
                 else if (c == b)
                 {

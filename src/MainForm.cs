@@ -158,7 +158,7 @@ namespace GalviTix.Client
             footer.BackColor = Theme.CardSelected;
             status = new Label();
             status.Dock = DockStyle.Fill;
-            status.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            status.TextAlign = ContentAlignment.MiddleLeft;
             status.Padding = new Padding(16, 0, 0, 0);
             status.ForeColor = Theme.Muted; status.Font = Theme.Small;
             FlowLayoutPanel right = new FlowLayoutPanel();

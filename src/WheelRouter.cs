@@ -16,7 +16,7 @@ namespace GalviTix.Client {
             if (m.Msg != 0x020A) return false;            // WM_MOUSEWHEEL
             // Delta is the signed high word of WParam. The short cast keeps the sign.
             int delta = (short)(((long)m.WParam) >> 16);
-            System.Drawing.Point p = System.Windows.Forms.Cursor.Position;
+            System.Drawing.Point p = Cursor.Position;
             if (cards.Visible && cards.RectangleToScreen(cards.ClientRectangle).Contains(p)) {
                 cards.Wheel(delta);
                 // Returning true consumes the message, so the focused control does not scroll as
